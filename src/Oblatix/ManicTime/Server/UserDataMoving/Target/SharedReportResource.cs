@@ -1,0 +1,28 @@
+using Oblatix.ManicTime.Server.SharedReports;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+/// <summary>
+/// Data-transfer copy of a SharedReport. TagCombinations may be null and is shared by reference,
+/// not cloned.
+/// </summary>
+public class SharedReportResource
+{
+    public int Id { get; set; }
+    public string Hash { get; set; }
+    public string Name { get; set; }
+    public string[]? TagCombinations { get; set; }
+    public int BillableFilterType { get; set; }
+
+    public static SharedReportResource Create(SharedReport sharedReport)
+    {
+        return new SharedReportResource
+        {
+            Id = sharedReport.Id,
+            Hash = sharedReport.Hash,
+            Name = sharedReport.Name,
+            TagCombinations = sharedReport.TagCombinations,
+            BillableFilterType = sharedReport.BillableFilterType
+        };
+    }
+}

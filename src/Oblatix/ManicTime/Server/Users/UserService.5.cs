@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.TimeProviders;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+        {
+            using var _ = Profiler.Task($"{nameof(UserService)}.RemoveAllDeletedUserReferences");
+
+            // Each user is saved separately, so cancellation can leave some users already updated.
+            var users = await _userDatabase.GetAsync(
+                UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true },
+                cancellationToken
+            ).ConfigureAwait(false);
+
+            // Only users marked as deleted are processed; the query above opts into including
+            // them, since the default query result would otherwise leave this filter with nothing
+            // to match.
+            foreach (var user in users.Where(o => o.Deleted))
+                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+        }
+
+        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
+        {
+            using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(RemoveAllExpiredPasswordResetsAsync)}");
+
+            var users = await _userDatabase.GetAsync(
+                UserDatabaseQuery.All,
+                cancellationToken
+            ).ConfigureAwait(false);
+
+            // A reset expires once more than one full day has passed, e.g. 25 hours old qualifies,
+            // exactly 24 does not. Users missing either the secret or the date are skipped.
+            var deletedUsers = users.Where(o => o.PasswordResetSecret != null
+                                                && o.PasswordResetDate != null
+                                                && (_timeProvider.GetUtcDateTimeNow()
+                                                    - o.PasswordResetDate.Value).TotalDays > 1);
+
+            foreach (var user in deletedUsers)
+                await _userDatabase.SaveAsync(user.RemoveResetPassword(), cancellationToken)
+                    .ConfigureAwait(false);
+        }
+    }
+}

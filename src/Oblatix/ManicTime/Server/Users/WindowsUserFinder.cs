@@ -1,0 +1,126 @@
+using System;
+using System.DirectoryServices.AccountManagement;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Windows;
+using ContextType = System.DirectoryServices.AccountManagement.ContextType;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public class WindowsUserFinder : IWindowsUserFinder
+{
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public WindowsUser Find(string username)
+    {
+        // A bare name gets the machine's NetBIOS domain prefixed, so "name" becomes "DOMAIN\name";
+        // "DOMAIN\name" and "name@domain" forms pass unchanged.
+        var windowsUsername = username.Contains('\\') || username.Contains('@')
+            ? username
+            : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
+
+        var account = new NTAccount(windowsUsername);
+
+        try
+        {
+            // An unknown or untranslatable account raises a SystemException here and yields null.
+            return FindByIdentityReference(account.Translate(typeof(SecurityIdentifier)));
+        }
+        catch (SystemException)
+        {
+            return null;
+        }
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public WindowsUser FindBySecurityId(string securityIdentifier)
+    {
+        // The SecurityIdentifier constructor throws on a malformed string, and that exception
+        // reaches the caller.
+        return FindByIdentityReference(new SecurityIdentifier(securityIdentifier));
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public Task<UserDetails?> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken)
+    {
+        // Directory lookups block, so they run on the thread pool. Cancellation is checked only
+        // between lookups; a lookup already running is not interrupted.
+        return Task.Run(() =>
+        {
+            try
+            {
+                // We need to try to find user both in LOCAL and DOMAIN SAM-account databases.
+                // This is needed, because no-one knows what users will be using app in the future.
+                // Either local user or domain user - so we try to find any of them.
+                // If some SAM-account database doesn't exist on computer (eg. SAM-account "DOMAIN"
+                // is not accessible when user is not logged into domain), we just get null as result.
+                foreach (var contextType in new[] { ContextType.Machine, ContextType.Domain })
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    var details = GetUserDetails(securityIdentifier, contextType);
+
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    // A principal without a name counts as not found, and the next context is
+                    // tried.
+                    if (details?.Name != null)
+                        return details;
+                }
+            }
+            catch (Exception e)
+            {
+                // This also catches the cancellation thrown in the loop, so a cancellation after
+                // start logs it and returns null.
+                ApplicationLog.WriteError(e);
+            }
+
+            return null;
+        }, cancellationToken);
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private UserDetails? GetUserDetails(string securityIdentifier, ContextType contextType)
+    {
+        try
+        {
+            // Creating a Domain context fails when the machine has no reachable domain; that is
+            // logged and gives null.
+            using var context = new PrincipalContext(contextType);
+
+            var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+
+            if (userPrincipal != null)
+            {
+                // DisplayName falls back to the account name; EmailAddress may be null.
+                return new UserDetails(userPrincipal.DisplayName ?? userPrincipal.Name, userPrincipal.EmailAddress);
+            }
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteError(e);
+        }
+
+        return null;
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private WindowsUser? FindByIdentityReference(IdentityReference identityReference)
+    {
+        try
+        {
+            // Only IdentityNotMappedException is turned into null; other translation failures
+            // propagate.
+            var account = identityReference.Translate(typeof(NTAccount));
+
+            // Details for this user are fetched later through this finder's GetUserDetailsAsync.
+            return new WindowsUser(identityReference.ToString(), account.Value, GetUserDetailsAsync);
+        }
+        catch (IdentityNotMappedException)
+        {
+            return null;
+        }
+    }
+}
