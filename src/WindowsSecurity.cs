@@ -5,13 +5,13 @@ internal static class CryptoBootstrap
 {
     internal static void InitializeKey()
     {
-        TripleDesCipher.SetKey("7D3849BF94B946CA211CA577FAFB4A933D3849BF94B946CA".Select(c => (byte)c).ToArray());
+        TripleDesCipher.SetKey(Convert.FromHexString("7D3849BF94B946CA211CA577FAFB4A933D3849BF94B946CA"));
         CipherSetup.SetKey(Convert.FromBase64String("4tPjYQ9KZv3ixtN5P3/f3lx0GzZxm8cLf/k62k+v5/w="));
     }
 
     internal static void InitializeIv()
     {
-        TripleDesCipher.SetIv("CE3DB69D5AA160E2".Select(c => (byte)c).ToArray());
+        TripleDesCipher.SetIv(Convert.FromHexString("CE3DB69D5AA160E2"));
         CipherSetup.SetIv(Convert.FromBase64String("H4ZxZ7M0y1CplQEyEBqNYg=="));
     }
 }

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public class LicensingClientSettings
+{
+    public string License { get; set; }
+}
