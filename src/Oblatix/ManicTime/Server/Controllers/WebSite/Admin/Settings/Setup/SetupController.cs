@@ -4,12 +4,10 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.Security.Attributes;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Security;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -42,7 +40,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		public DeploymentFileDto Get()
 		{
 			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.Administrator);
-			var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
+			var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
 			deploymentContent.NormalizeSerializedServerUrl(true);
 			return deploymentContent;
 		}
@@ -80,7 +78,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
 				if (!updateClientPassword)
 				{
-					var content = _globalAppSettings.GetSnapshot().GetDeploymentContent();
+					var content = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
 					content.NormalizeSerializedServerUrl(false);
 
 					clientPassword = content?.Server?.Password;

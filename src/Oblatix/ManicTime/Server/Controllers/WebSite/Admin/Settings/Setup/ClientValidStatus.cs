@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
+{
+	public enum ClientValidStatus
+	{
+		Invalid,
+		EmptyPassword,
+		Valid
+	}
+}
