@@ -1,3 +1,4 @@
+using System.Reflection;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Ipc;
 using Oblatix.ManicTime.Shared.Mediator;

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+public class TokenGenerator
+{
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.Security;
+
+public class NotAuthorizedException : Exception
+{
+    public NotAuthorizedException(Operation operation)
+        : base($"Operation {operation} is not allowed.")
+    {
+    }
+}
