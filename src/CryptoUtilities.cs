@@ -22,6 +22,7 @@ internal static class CryptoUtilities
     public static bool SkipCspProvider { get; set; } = false;
 
     private const string Base32Alphabet = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
+    private const string Base64Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/=";
 
     public static string BucketKey(string ld)
     {
@@ -30,7 +31,7 @@ internal static class CryptoUtilities
         return hash.ToString(CultureInfo.InvariantCulture);
     }
 
-    public static string StripCharacters(string value, string removedCharacters)
+    public static string StripCharacters(string value, string keptCharacters)
     {
         if (value == null)
             return null;
@@ -38,7 +39,7 @@ internal static class CryptoUtilities
         for (var i = 0; i < value.Length; i++)
         {
             char ch = value[i];
-            if (removedCharacters.IndexOf(ch) < 0)
+            if (keptCharacters.IndexOf(ch) >= 0)
                 filtratedValue.Append(ch);
         }
         return filtratedValue.ToString();
@@ -47,13 +48,13 @@ internal static class CryptoUtilities
     public static byte[] ReadBase64Element(XmlReader xrl)
     {
         string value = xrl.ReadElementString();
-        return Convert.FromBase64String(StripCharacters(value, Base32Alphabet));
+        return Convert.FromBase64String(StripCharacters(value, Base64Alphabet));
     }
 
     public static byte[] ReadNamedBase64Element(XmlReader xrl, string name)
     {
         string value = xrl.ReadElementString(name);
-        return Convert.FromBase64String(StripCharacters(value, Base32Alphabet));
+        return Convert.FromBase64String(StripCharacters(value, Base64Alphabet));
     }
 
     public static void WriteBase64Element(XmlWriter xwr, string name, byte[] value)
@@ -181,8 +182,8 @@ internal static class CryptoUtilities
 
     public static byte[] FromBase32(string data)
     {
-        data = StripCharacters(data, Base32Alphabet);
         data = data.ToUpper();
+        data = StripCharacters(data, Base32Alphabet);
         byte[] outp = new byte[data.Length * 5 / 8];
         if (data.Length < 3)
         {

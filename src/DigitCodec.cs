@@ -23,7 +23,7 @@ internal static class DigitCodec
             return null;
 
         var byteValues = new byte[hexString.Length];
-        for (var i = 0; i < byteValues.Length; i += 2)
+        for (var i = 0; i < byteValues.Length; i++)
         {
             byteValues[i] = CharToByte(hexString[i]);
         }

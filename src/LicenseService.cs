@@ -35,7 +35,7 @@ internal class LicenseService
             return AccountSettings.Free;
         }
 
-        var details = _licenseDataProvider.GetLicenseDetails(token.Key, token.Code);
+        var details = _licenseDataProvider.GetLicenseInfo(token.Key, token.Code);
         if (details == null)
         {
             return null;

@@ -2,6 +2,9 @@ using System;
 
 internal record LicenseToken(LicenseKind Kind, string Key, string Code)
 {
+    private const string Separator = "\n";
+    private const string FreeMarker = "free";
+
     /// <summary>
     /// Free token with no key or code.
     /// </summary>
@@ -20,18 +23,18 @@ internal record LicenseToken(LicenseKind Kind, string Key, string Code)
     }
 
     /// <summary>
-    /// Free tokens, and licensed tokens missing a key or code, format to empty text.
+    /// Free tokens format to the free marker; licensed tokens missing a key or code format to empty text.
     /// </summary>
     public string Format()
     {
         if (Kind == LicenseKind.Free)
         {
-            return "";
+            return FreeMarker;
         }
 
         if (Kind == LicenseKind.Licensed && !string.IsNullOrEmpty(Key) && !string.IsNullOrEmpty(Code))
         {
-            return Key + "" + Code;
+            return Key + Separator + Code;
         }
 
         return string.Empty;
@@ -47,12 +50,12 @@ internal record LicenseToken(LicenseKind Kind, string Key, string Code)
             return null;
         }
 
-        if (text == "")
+        if (text == FreeMarker)
         {
             return new LicenseToken(LicenseKind.Free, null, null);
         }
 
-        var parts = text.Split("", StringSplitOptions.None);
+        var parts = text.Split(Separator, StringSplitOptions.None);
         return new LicenseToken(LicenseKind.Licensed, parts[0], parts[1]);
     }
 }

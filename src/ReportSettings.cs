@@ -137,6 +137,19 @@ internal class ReportSettings
 		xmlReader.Close();
 	}
 
+	/// <summary>
+	/// Loads the licence parameters embedded in the program under that name. None ship with these
+	/// sources, so the settings stay empty and every key is refused.
+	/// </summary>
+	public void __n7251274eafa01bbf49e54d46(string path)
+	{
+		using (var stream = typeof(ReportSettings).Assembly.GetManifestResourceStream(path)) {
+			if (stream != null) {
+				this.LoadFromXml(new System.IO.StreamReader(stream).ReadToEnd());
+			}
+		}
+	}
+
 	public virtual string SaveToXml(bool includeDetails)
 	{
 		System.Xml.XmlTextWriter xmlWriter = null;
@@ -161,7 +174,7 @@ internal class ReportSettings
 
 		while (reader.IsStartElement()) {
 			switch (reader.Name) {
-				case "Address":
+				case "ServiceAddress":
 					this.title = reader.ReadElementString();
 					continue;
 				case "ServiceName":

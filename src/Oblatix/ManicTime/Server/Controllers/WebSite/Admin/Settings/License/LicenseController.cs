@@ -58,7 +58,7 @@ public class LicenseController : Microsoft.AspNetCore.Mvc.Controller
 
         try
         {
-            LicenseDetails licenseCheckResult = _licenseDataProvider.CheckLicense(licenseName?.Trim(), licenseKey?.Trim());
+            LicenseDetails licenseCheckResult = _licenseDataProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
             return licenseCheckResult == null
                 ? LicenseCheckResult.InvalidLicenseKey
                 : licenseCheckResult.IsActive

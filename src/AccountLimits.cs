@@ -1,0 +1,1 @@
+internal record AccountLimits(int? MaxUsersCount);

@@ -1,0 +1,1 @@
+internal record AccountStatus(bool IsExpired);

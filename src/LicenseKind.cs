@@ -1,0 +1,5 @@
+internal enum LicenseKind
+{
+    Free = 0,
+    Licensed
+}
