@@ -2,42 +2,16 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Timelines.Importing;
-using Oblatix.ManicTime.Serverside.Repositories.Tachyons;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Annotations;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Constants;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Timelines.Filters;
-using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.WorkGroups;
 
 namespace Oblatix.ManicTime.Server.Users
 {
 	public partial class UserService : IUserService
 	{
-		public async Task DeleteAsync( int userId, CancellationToken cancellationToken )
-		{
-			using var _ = Profiler.Task( "UserService.Delete" );
-			var user = ( await _userDatabase.GetAsync( UserDatabaseQuery.All.WithUserIds( userId ), cancellationToken ).ConfigureAwait( false ) ).SingleOrDefault();
-
-			// Unknown or already deleted users return early, so deleting twice is a no-op and
-			// references are not cleared again.
-			if( user == null || user.Deleted )
-			{
-				return;
-			}
-
-			// The saved user returned by SaveAsync, not the pre-delete copy, is passed on for
-			// reference removal.
-			user = await _userDatabase.SaveAsync( user.Delete(), cancellationToken ).ConfigureAwait( false );
-			await RemoveAllUserReferencesAsync( user, cancellationToken ).ConfigureAwait( false );
-		}
-
 		private async Task RemoveCustomWorkTimeForUserAsync( int userId, CancellationToken cancellationToken )
 		{
 			var settings = _globalAppSettings.GetSnapshot();

@@ -10,23 +10,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task($"{nameof(UserService)}.RemoveAllDeletedUserReferences");
-
-            // Each user is saved separately, so cancellation can leave some users already updated.
-            var users = await _userDatabase.GetAsync(
-                UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true },
-                cancellationToken
-            ).ConfigureAwait(false);
-
-            // Only users marked as deleted are processed; the query above opts into including
-            // them, since the default query result would otherwise leave this filter with nothing
-            // to match.
-            foreach (var user in users.Where(o => o.Deleted))
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-        }
-
         public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
         {
             using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(RemoveAllExpiredPasswordResetsAsync)}");

@@ -26,6 +26,16 @@ public class WindowsUser : IUserSource
     public string UserKey { get; }
     public string Username { get; }
 
+    public string OriginalUsername { get; set; }
+    public string DisplayName { get; set; }
+    public string Domain { get; set; }
+    public string PreferredDomain { get; set; }
+    public string ObjectGuid { get; set; }
+    public bool UpdateDisplayName { get; set; }
+    public IDictionary<string, string> AdditionalData { get; set; }
+    public string Password { get; set; }
+    public bool IsValid { get; set; }
+
     private readonly Func<string, CancellationToken, Task<UserDetails>> _getUserDetailsBySidAsync;
 
     /// <summary>

@@ -81,6 +81,44 @@ public class WindowsUserFinder : IWindowsUserFinder
         }, cancellationToken);
     }
 
+    /// <summary>
+    /// The user's groups in the context, or the user alone when it is in none; nothing when the
+    /// user is not found.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public IEnumerable<(IPrincipal principal, RegisteredGroupOption registeredGroupOption)> GetGroups(PrincipalContext principalContext, string username)
+    {
+        var user = DirectoryUserPrincipal.Find(principalContext, username);
+        if (user == null)
+            return [];
+
+        var groups = user.GetGroups()
+            .Select(group => ((IPrincipal)new DirectoryGroupPrincipal(group, user), RegisteredGroupOption.InRegisteredGroup))
+            .ToList();
+
+        return groups.Count > 0 ? groups : [(user, RegisteredGroupOption.NoRegisteredGroup)];
+    }
+
+    /// <summary>
+    /// The SID of domain\username on the given directory server; null when the user is not found
+    /// or the server cannot be reached.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public string GetUserSid(string server, string domain, string username)
+    {
+        var name = username.Contains('\\') ? username.Split('\\').Last() : username;
+        try
+        {
+            using var context = new PrincipalContext(ContextType.Domain, server);
+            using var user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, domain + "\\" + name);
+            return user?.Sid?.ToString();
+        }
+        catch (PrincipalServerDownException)
+        {
+            return null;
+        }
+    }
+
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private UserDetails? GetUserDetails(string securityIdentifier, ContextType contextType)
     {

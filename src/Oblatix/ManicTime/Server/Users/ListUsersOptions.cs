@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+/// <summary>
+/// Which columns a user search matches, and whether it tells upper from lower case.
+/// </summary>
+public record ListUsersOptions(ColumnsUsedBySearch Columns = default, bool CaseSensitive = false);

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Shared;
+
+public class UserContextScopeFactory : IUserContextScopeFactory
+{
+}

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+public class BadUserLogin
+{
+}

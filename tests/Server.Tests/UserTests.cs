@@ -1,0 +1,221 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Exceptions;
+using Oblatix.ManicTime.Shared.Security;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+using Xunit;
+
+namespace Server.Tests;
+
+public sealed class UsersServerFixture : IDisposable
+{
+    public TestServer Server { get; } = TestServer.Start();
+
+    public void Dispose() => Server.Dispose();
+}
+
+public class UserTests : IClassFixture<UsersServerFixture>
+{
+    private static readonly string[] UserDataCollections =
+        ["leaves", "leaveTypes", "annualLeaves", "notifications", "tagCombinationLists", "categoryAssignments"];
+
+    private readonly TestServer _server;
+
+    public UserTests(UsersServerFixture fixture)
+    {
+        _server = fixture.Server;
+    }
+
+    private T Get<T>() => _server.Services.GetRequiredService<T>();
+
+    private UserService Users => Get<UserService>();
+
+    private static string NewName(string name) => name + Guid.NewGuid().ToString("N")[..6];
+
+    private Task<ServerUser> UserAsync(string name) => _server.CreateUserAsync(NewName(name), "password-" + name);
+
+    [Fact]
+    public async Task CreateUser_GivesEachUserItsOwnId_AndRefusesATakenName()
+    {
+        var first = await Users.CreateUserAsync(new ManicTimeUser(NewName("ann"), null, true), default);
+        var second = await Users.CreateUserAsync(new ManicTimeUser(NewName("bob"), null, true), default);
+
+        Assert.NotEqual(first.UserId, second.UserId);
+        Assert.Equal(ManicTimeInternalIdentityNames.AuthenticationTypeManicTime, first.UserType);
+        Assert.Equal(first.Username.ToLowerInvariant(), first.UserKey);
+
+        var taken = first.Username.ToUpperInvariant();
+        var error = await Assert.ThrowsAsync<LocalDataException>(() => Users.CreateUserAsync(new ManicTimeUser(taken, null, true), default));
+        Assert.Equal($"Cannot create user {taken} because this user already exists. Please contact your system administrator.", error.Message);
+    }
+
+    [Fact]
+    public async Task LockAndUnlock_ChangeTheStoredLockState_AndRefuseARepeat()
+    {
+        var user = await UserAsync("carl");
+        var source = new ManicTimeUser(user.Username, null, true);
+
+        Assert.True((await Users.LockUserAsync(source, default)).IsLocked);
+        Assert.True((await Get<IUserDatabase>().GetAsync(user.UserId, default)).IsLocked);
+        var again = await Assert.ThrowsAsync<LocalDataException>(() => Users.LockUserAsync(source, default));
+        Assert.Equal($"Failed to lock user {user.Username}", again.Message);
+
+        Assert.False((await Users.UnlockUserAsync(source, default)).IsLocked);
+        Assert.False((await Get<IUserDatabase>().GetAsync(user.UserId, default)).IsLocked);
+
+        var missing = NewName("nobody");
+        var error = await Assert.ThrowsAsync<LocalDataException>(() => Users.UnlockUserAsync(new ManicTimeUser(missing, null, true), default));
+        Assert.Equal($"Cannot unlock user {missing}, this user does not exists.", error.Message);
+    }
+
+    [Fact]
+    public async Task SetPrimaryTeam_StoresTheTeam_AndRefusesAnUnknownUser()
+    {
+        var user = await UserAsync("dora");
+        var team = await Get<TeamDatabase>().SaveAsync(new Team(), default);
+
+        await Users.SetPrimaryTeamAsync(user.UserId, team.Id, default);
+        Assert.Equal(team.Id, (await Get<IUserDatabase>().GetAsync(user.UserId, default)).PrimaryTeamId);
+
+        await Users.SetPrimaryTeamAsync(user.UserId, null, default);
+        Assert.Null((await Get<IUserDatabase>().GetAsync(user.UserId, default)).PrimaryTeamId);
+
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => Users.SetPrimaryTeamAsync(-1, team.Id, default));
+    }
+
+    [Fact]
+    public async Task ForgetThenReset_SetsThePassword_OnlyWithTheRightSecret()
+    {
+        var user = await UserAsync("emil");
+        Assert.Null((await Users.ForgetPasswordAsync(new ManicTimeUser(user.Username, null, true), default)).Password);
+
+        // ForgetPasswordAsync only clears the password; the reset secret is put in place as a
+        // reset request leaves it.
+        await SetPasswordResetAsync(user.UserId, "the-secret", DateTime.UtcNow);
+
+        var wrong = new ManicTimeUser(user.Username, null, true) { Password = "new-password", PasswordResetSecret = "other" };
+        Assert.Null(await Users.ResetPasswordAsync(wrong, default));
+        Assert.Null((await Get<IUserDatabase>().GetAsync(user.UserId, default)).Password);
+
+        var right = new ManicTimeUser(user.Username, null, true) { Password = "new-password", PasswordResetSecret = "the-secret" };
+        var reset = await Users.ResetPasswordAsync(right, default);
+        Assert.True(Get<PasswordHasher>().VerifyHashedPassword(reset.Password, "new-password"));
+        Assert.Null(reset.PasswordResetSecret);
+    }
+
+    [Fact]
+    public async Task ResetPasswordHard_SetsThePassword_WithoutASecret()
+    {
+        var user = await UserAsync("finn");
+
+        var reset = await Users.ResetPasswordHardAsync(new ManicTimeUser(user.Username, null, true) { Password = "hard-password" }, default);
+
+        var stored = await Get<IUserDatabase>().GetManicTimeUserAsync(user.Username);
+        Assert.True(Get<PasswordHasher>().VerifyHashedPassword(stored.Password, "hard-password"));
+        Assert.Equal(reset.Password, stored.Password);
+        Assert.Null(await Users.ResetPasswordHardAsync(new ManicTimeUser(NewName("nobody"), null, true) { Password = "x" }, default));
+        await Assert.ThrowsAsync<ArgumentException>(() => Users.ResetPasswordHardAsync(new ManicTimeUser(user.Username, null, true), default));
+    }
+
+    [Fact]
+    public async Task RemoveAllExpiredPasswordResets_RemovesOnlyResetsOlderThanADay()
+    {
+        var expired = await UserAsync("gus");
+        var fresh = await UserAsync("hana");
+        await SetPasswordResetAsync(expired.UserId, "old", DateTime.UtcNow.AddDays(-2));
+        await SetPasswordResetAsync(fresh.UserId, "new", DateTime.UtcNow.AddHours(-1));
+
+        await Users.RemoveAllExpiredPasswordResetsAsync(default);
+
+        var database = Get<IUserDatabase>();
+        Assert.Null((await database.GetAsync(expired.UserId, default)).PasswordResetSecret);
+        Assert.NotNull((await database.GetAsync(fresh.UserId, default)).PasswordResetSecret);
+    }
+
+    [Fact]
+    public async Task Delete_RemovesTheUser_AndItsRecordsInTheOtherStores()
+    {
+        var user = await UserAsync("ivan");
+        var other = await UserAsync("jill");
+        var documents = Get<DocumentDatabase>();
+        foreach (var collection in UserDataCollections)
+        {
+            await documents.SaveAsync(collection, "user-" + user.UserId, new UserRecord { UserId = user.UserId }, default);
+            await documents.SaveAsync(collection, "user-" + other.UserId, new UserRecord { UserId = other.UserId }, default);
+        }
+
+        await Users.DeleteAsync(user.UserId, default);
+        await Users.RemoveAllDeletedUserReferencesAsync(default);
+
+        Assert.Null(await Get<IUserDatabase>().GetAsync(user.UserId, default));
+        Assert.Null(await Get<IUserDatabase>().GetManicTimeUserAsync(user.Username));
+        foreach (var collection in UserDataCollections)
+        {
+            var userIds = (await documents.GetAllAsync<UserRecord>(collection, default)).Select(a => a.UserId).ToArray();
+            Assert.DoesNotContain(user.UserId, userIds);
+            Assert.Contains(other.UserId, userIds);
+        }
+    }
+
+    [Fact]
+    public async Task AllowedOperations_NobodyDeletesOrLocksThemselves()
+    {
+        var current = await UserAsync("kim");
+        var other = await UserAsync("lars");
+
+        var own = await Users.GetAllowedOperationsAsync(current, current.UserId);
+        var others = await Users.GetAllowedOperationsAsync(other, current.UserId);
+
+        Assert.DoesNotContain(ServerUserOperation.Delete, own);
+        Assert.DoesNotContain(ServerUserOperation.Lock, own);
+        Assert.Contains(ServerUserOperation.Delete, others);
+        Assert.Contains(ServerUserOperation.Lock, others);
+        Assert.DoesNotContain(ServerUserOperation.Unlock, others);
+        Assert.Contains(ServerUserOperation.ResetPassword, own);
+        Assert.Contains(ServerUserOperation.ResetPassword, others);
+    }
+
+    [Fact]
+    public async Task VisibleUsers_AllWithViewAllUsers_OnlyThemselvesWithout()
+    {
+        var current = await UserAsync("mia");
+        await UserAsync("nils");
+        var allUsers = await Get<IUserDatabase>().GetAllUsersAsync(default);
+
+        SignIn(current, Operation.ViewAllUsers);
+        var withPermission = await Get<VisibleUsersChecker>().GetAllUsersVisibleToCurrentUserAsync();
+        Assert.Equal(allUsers.Select(a => a.UserId).Order(), withPermission.Select(a => a.UserId).Order());
+
+        SignIn(current);
+        var withoutPermission = await Get<VisibleUsersChecker>().GetAllUsersVisibleToCurrentUserAsync();
+        Assert.Equal([current.UserId], withoutPermission.Select(a => a.UserId));
+    }
+
+    // Sets the request that the accessors read, as sign-in would.
+    private void SignIn(ServerUser user, params Operation[] operations)
+    {
+        var context = new DefaultHttpContext();
+        context.Items[typeof(ServerUser)] = user;
+        context.Items[typeof(AuthorizationToken)] = new AuthorizationToken(operations);
+        Get<IHttpContextAccessor>().HttpContext = context;
+    }
+
+    private async Task SetPasswordResetAsync(int userId, string secret, DateTime date)
+    {
+        var database = Get<IUserDatabase>();
+        var user = await database.GetAsync(userId, default);
+        user.PasswordResetSecret = TripleDesCipher.Encrypt(secret);
+        user.PasswordResetDate = date;
+        await database.UpdateAsync(user, default);
+    }
+
+    private class UserRecord
+    {
+        public int UserId { get; set; }
+    }
+}
