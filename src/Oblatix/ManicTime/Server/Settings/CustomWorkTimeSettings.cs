@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+/// <summary>
+/// A user's own work time.
+/// </summary>
+public class CustomWorkTimeSettings
+{
+    public int UserId { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Shared.SystemInformation;
+
+public class SystemEnvironment
+{
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Tagging;
+
+public enum TagMode
+{
+    OnlyNew
+}
