@@ -53,9 +53,8 @@ public class WebHostController
             {
                 ExecuteAndLogError(() =>
                 {
-                    if (_webHost == null)
-                        ApplicationLog.WriteInfo("Stopping server (" + reason + ")...");
-                    else
+                    ApplicationLog.WriteInfo("Stopping server (" + reason + ")...");
+                    if (_webHost != null)
                         _webHost.Stop(reason);
                 });
 
@@ -98,6 +97,15 @@ public class WebHostController
         }
     }
 
+    /// <summary>
+    /// Starts the server as the console start does, with the default start arguments.
+    /// </summary>
+    public void Start(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        Initialize<Startup>(new ServerStartupArguments(), Array.Empty<Assembly>(), start: true);
+    }
+
     public string? Initialize<TStartup>(
         ServerStartupArguments startupArguments,
         Assembly[] additionalControllerAssemblies,
@@ -128,6 +136,8 @@ public class WebHostController
 
             var factory = AutofacConfiguratorFactory.Create(_appSettings, startupArguments, _runtimeContext);
             _serviceProvider = factory.Configure();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
 
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Server;
+
+public class ServerRuntimeContext
+{
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.StartupServices;
+
+public enum StartupServiceStartResult
+{
+    ServiceStarted,
+    ServiceNotStarted
+}
