@@ -61,7 +61,7 @@ public static class Program
         }
     }
 
-    private static ServerStartupArguments ParseArguments(string[] args)
+    internal static ServerStartupArguments ParseArguments(string[] args)
     {
         var arguments = new ServerStartupArguments();
         for (var i = 0; i < args.Length; i += 2)

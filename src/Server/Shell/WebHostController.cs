@@ -98,12 +98,12 @@ public class WebHostController
     }
 
     /// <summary>
-    /// Starts the server as the console start does, with the default start arguments.
+    /// Starts the server as the console start does, from the program's command line.
     /// </summary>
     public void Start(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        Initialize<Startup>(new ServerStartupArguments(), Array.Empty<Assembly>(), start: true);
+        Initialize<Startup>(Program.ParseArguments(Environment.GetCommandLineArgs().Skip(1).ToArray()), Array.Empty<Assembly>(), start: true);
     }
 
     public string? Initialize<TStartup>(

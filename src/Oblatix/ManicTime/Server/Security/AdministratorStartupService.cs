@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Server.Security;
 
 /// <summary>
 /// Creates the administrator named by the start arguments (--admin, --admin-password) when the user
-/// store has no ManicTime account of that name, and puts it in the administrators role.
+/// store has no ManicTimeUser account of that name, and puts it in the administrators role.
 /// </summary>
 public class AdministratorStartupService : IStartupService
 {

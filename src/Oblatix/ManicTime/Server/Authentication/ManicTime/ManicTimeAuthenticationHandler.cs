@@ -12,7 +12,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
 /// <summary>
-/// HTTP Basic sign-in against the ManicTime accounts of the user store. A signed-in request carries
+/// HTTP Basic sign-in against the server's own accounts (ManicTimeUser) in the user store. A signed-in request carries
 /// its <see cref="ServerUser"/> and <see cref="AuthorizationToken"/> in HttpContext.Items.
 /// </summary>
 public class ManicTimeAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
@@ -76,7 +76,7 @@ public class ManicTimeAuthenticationHandler : AuthenticationHandler<Authenticati
     protected override Task HandleChallengeAsync(AuthenticationProperties properties)
     {
         Response.StatusCode = StatusCodes.Status401Unauthorized;
-        Response.Headers.WWWAuthenticate = "Basic realm=\"ManicTime Server\", charset=\"UTF-8\"";
+        Response.Headers.WWWAuthenticate = "Basic realm=\"server\", charset=\"UTF-8\"";
         return Task.CompletedTask;
     }
 }
