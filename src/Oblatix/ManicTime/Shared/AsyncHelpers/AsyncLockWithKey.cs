@@ -1,3 +1,5 @@
+using System.Reactive.Disposables;
+
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 /// <summary>
@@ -37,7 +39,7 @@ public class AsyncLockWithKey
             throw;
         }
 
-        return new Releaser(() => Release(key, keyLock, true));
+        return Disposable.Create(() => Release(key, keyLock, true));
     }
 
     private void Release(object key, KeyLock keyLock, bool held)
@@ -56,15 +58,5 @@ public class AsyncLockWithKey
     {
         public SemaphoreSlim Semaphore { get; } = new(1, 1);
         public int Users { get; set; }
-    }
-
-    private class Releaser(Action release) : IDisposable
-    {
-        private Action _release = release;
-
-        public void Dispose()
-        {
-            Interlocked.Exchange(ref _release, null)?.Invoke();
-        }
     }
 }
