@@ -3,8 +3,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 internal class LicenseWriter
 {
-    private const string GlobalClientSettingsKey = "clientSettings.global";
-
     private readonly GlobalAppSettings _globalAppSettings;
 
     public LicenseWriter(GlobalAppSettings globalAppSettings)
@@ -19,11 +17,11 @@ internal class LicenseWriter
     {
         using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
 
-        var globalClientSettings = new ClientSettings(updater.Get<string>(GlobalClientSettingsKey)).DeserializeGlobal() ?? new GlobalClientSettings();
+        var globalClientSettings = new ClientSettings(updater.Get<string>(ClientSettings.GlobalKey)).DeserializeGlobal() ?? new GlobalClientSettings();
         globalClientSettings.Licensing ??= new LicensingClientSettings();
         globalClientSettings.Licensing.License = token.Format();
 
-        updater.Set(GlobalClientSettingsKey, JsonSerializer.Serialize(globalClientSettings));
+        updater.Set(ClientSettings.GlobalKey, JsonSerializer.Serialize(globalClientSettings));
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 }

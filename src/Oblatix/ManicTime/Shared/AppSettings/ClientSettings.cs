@@ -7,6 +7,11 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 /// </summary>
 public class ClientSettings
 {
+    /// <summary>
+    /// The settings key of the global part.
+    /// </summary>
+    public const string GlobalKey = "clientSettings.global";
+
     private readonly string _global;
 
     public ClientSettings(string global)

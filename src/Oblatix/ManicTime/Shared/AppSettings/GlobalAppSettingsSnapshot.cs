@@ -46,6 +46,6 @@ internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
 
     public ClientSettings GetClientSettings()
     {
-        return new ClientSettings(Get<string>("clientSettings.global"));
+        return new ClientSettings(Get<string>(ClientSettings.GlobalKey));
     }
 }
