@@ -19,7 +19,7 @@ public class ScreenshotsDiagnosticsService
     /// </summary>
     public Task RecalculateDeletedUserScreenshotsAsync(int userId, ScreenshotTimeZoneService screenshotTimeZoneService, CancellationToken cancellationToken)
     {
-        var dir = _globalAppSettings.GetSnapshot().GetScreenshotsSettings()?.Dir;
+        var dir = _globalAppSettings.GetSnapshot().GetScreenshotsSettings().Dir;
         if (string.IsNullOrEmpty(dir))
             return Task.CompletedTask;
 

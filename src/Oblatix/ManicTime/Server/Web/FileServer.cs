@@ -5,12 +5,9 @@ namespace Oblatix.ManicTime.Server.Web;
 public static class FileServer
 {
     /// <summary>
-    /// The folder under which the server's own files live: the data folder.
+    /// The server serves no files of its own from disk, so there is nothing to prepare.
     /// </summary>
-    public static string RootDir { get; private set; }
-
     public static void Initialize(GlobalAppSettings appSettings)
     {
-        RootDir = appSettings.GetSnapshot().DataDir();
     }
 }

@@ -31,8 +31,7 @@ public class TimelineService : ITimelineService
 
     public async Task<Timeline[]> GetTimelinesAsync(GetTimelinesOptions options, CancellationToken cancellationToken)
     {
-        var timelines = await _documentDatabase.GetAllAsync<Timeline>(Collection, cancellationToken).ConfigureAwait(false);
-        return timelines.ToArray();
+        return (await GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).ToArray();
     }
 
     public Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken)

@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
 
 /// <summary>
-/// The settings file given to trackers (ManicTimeTrackerSettings.json).
+/// The settings file given to trackers (downloaded from ui-api/setup).
 /// </summary>
 public class DeploymentFileDto
 {
