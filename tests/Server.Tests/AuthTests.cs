@@ -29,18 +29,11 @@ public class AuthTestsWhoAmI : IRequest
     }
 }
 
-public sealed class AuthServerFixture : IDisposable
-{
-    public TestServer Server { get; } = TestServer.Start();
-
-    public void Dispose() => Server.Dispose();
-}
-
-public class AuthTests : IClassFixture<AuthServerFixture>
+public class AuthTests : IClassFixture<ServerFixture>
 {
     private readonly TestServer _server;
 
-    public AuthTests(AuthServerFixture fixture)
+    public AuthTests(ServerFixture fixture)
     {
         _server = fixture.Server;
     }

@@ -20,18 +20,11 @@ using Xunit;
 
 namespace Server.Tests;
 
-public sealed class TeamsServerFixture : IDisposable
-{
-    public TestServer Server { get; } = TestServer.Start();
-
-    public void Dispose() => Server.Dispose();
-}
-
-public class TeamsTests : IClassFixture<TeamsServerFixture>
+public class TeamsTests : IClassFixture<ServerFixture>
 {
     private readonly TestServer _server;
 
-    public TeamsTests(TeamsServerFixture fixture)
+    public TeamsTests(ServerFixture fixture)
     {
         _server = fixture.Server;
     }

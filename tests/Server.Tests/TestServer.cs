@@ -5,8 +5,6 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Users;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Users;
 using Server.Shell;
 
@@ -29,13 +27,6 @@ public sealed class TestServer : IDisposable
     {
         DataDir = dataDir;
         _ownsDataDir = ownsDataDir;
-        CryptoBootstrap.InitializeKey();
-        CryptoBootstrap.InitializeIv();
-        var appSettings = new GlobalAppSettings(dataDir);
-        var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
-        ApplicationLog.Writer = fileLoggerWriter;
-        var appTime = Stopwatch.StartNew();
-        _controller = new WebHostController(appSettings, fileLoggerWriter, () => appTime.Elapsed, new ServerRuntimeContext());
         var arguments = new ServerStartupArguments
         {
             DataDir = dataDir,
@@ -43,6 +34,8 @@ public sealed class TestServer : IDisposable
             AdminUsername = "admin",
             AdminPassword = "admin-password"
         };
+        var appTime = Stopwatch.StartNew();
+        _controller = Program.CreateController(arguments, () => appTime.Elapsed);
         Url = _controller.Initialize<Startup>(arguments, Array.Empty<Assembly>(), start: true);
         Services = (IServiceProvider)typeof(WebHostController)
             .GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance)!

@@ -12,21 +12,14 @@ using Xunit;
 
 namespace Server.Tests;
 
-public sealed class UsersServerFixture : IDisposable
-{
-    public TestServer Server { get; } = TestServer.Start();
-
-    public void Dispose() => Server.Dispose();
-}
-
-public class UserTests : IClassFixture<UsersServerFixture>
+public class UserTests : IClassFixture<ServerFixture>
 {
     private static readonly string[] UserDataCollections =
         ["leaves", "leaveTypes", "annualLeaves", "notifications", "tagCombinationLists", "categoryAssignments"];
 
     private readonly TestServer _server;
 
-    public UserTests(UsersServerFixture fixture)
+    public UserTests(ServerFixture fixture)
     {
         _server = fixture.Server;
     }

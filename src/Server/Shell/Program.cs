@@ -20,14 +20,7 @@ public static class Program
         try
         {
             var startupArguments = ParseArguments(args);
-            CryptoBootstrap.InitializeKey();
-            CryptoBootstrap.InitializeIv();
-
-            // Made absolute now: the controller changes the current directory while it starts.
-            var appSettings = new GlobalAppSettings(Path.GetFullPath(startupArguments.DataDir));
-            var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
-            ApplicationLog.Writer = fileLoggerWriter;
-            var controller = new WebHostController(appSettings, fileLoggerWriter, () => appTime.Elapsed, new ServerRuntimeContext());
+            var controller = CreateController(startupArguments, () => appTime.Elapsed);
 
             if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
             {
@@ -59,6 +52,22 @@ public static class Program
             Console.Error.WriteLine(e.Message);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// Keys the ciphers, opens the settings of the data folder and its log file, and makes the
+    /// controller that starts and stops the server.
+    /// </summary>
+    internal static WebHostController CreateController(ServerStartupArguments startupArguments, Func<TimeSpan> getAppTime)
+    {
+        CryptoBootstrap.InitializeKey();
+        CryptoBootstrap.InitializeIv();
+
+        // Made absolute now: the controller changes the current directory while it starts.
+        var appSettings = new GlobalAppSettings(Path.GetFullPath(startupArguments.DataDir));
+        var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
+        ApplicationLog.Writer = fileLoggerWriter;
+        return new WebHostController(appSettings, fileLoggerWriter, getAppTime, new ServerRuntimeContext());
     }
 
     internal static ServerStartupArguments ParseArguments(string[] args)
