@@ -1,12 +1,16 @@
+using System.Net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
@@ -48,6 +52,19 @@ public class UserTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task GetOrCreateUsers_CreatesTheNewOnes_AndFindsTheStoredOne()
+    {
+        var dave = await UserAsync("dave");
+        string[] names = [NewName("erin"), NewName("frank"), dave.Username];
+
+        var users = await Users.GetOrCreateUsersAsync(names.Select(a => new ManicTimeUser(a, null, true)), default);
+
+        Assert.Equal(names.Order(), users.Select(a => a.Username).Order());
+        Assert.Equal(dave.UserId, users.Single(a => a.Username == dave.Username).UserId);
+        Assert.Equal(3, users.Select(a => a.UserId).Distinct().Count());
+    }
+
+    [Fact]
     public async Task LockAndUnlock_ChangeTheStoredLockState_AndRefuseARepeat()
     {
         var user = await UserAsync("carl");
@@ -86,19 +103,18 @@ public class UserTests : IClassFixture<ServerFixture>
     {
         var user = await UserAsync("emil");
         Assert.Null((await Users.ForgetPasswordAsync(new ManicTimeUser(user.Username, null, true), default)).Password);
-
-        // ForgetPasswordAsync only clears the password; the reset secret is put in place as a
-        // reset request leaves it.
-        await SetPasswordResetAsync(user.UserId, "the-secret", DateTime.UtcNow);
+        var request = new ManicTimeUser(user.Username, null, true) { PasswordResetSecret = "the-secret", PasswordResetDate = DateTime.UtcNow };
+        Assert.NotNull((await Users.ForgetPasswordAsync(request, default)).PasswordResetSecret);
+        Assert.Null(await Users.ForgetPasswordAsync(new ManicTimeUser(NewName("nobody"), null, true) { PasswordResetSecret = "s", PasswordResetDate = DateTime.UtcNow }, default));
 
         var wrong = new ManicTimeUser(user.Username, null, true) { Password = "new-password", PasswordResetSecret = "other" };
         Assert.Null(await Users.ResetPasswordAsync(wrong, default));
         Assert.Null((await Get<IUserDatabase>().GetAsync(user.UserId, default)).Password);
 
         var right = new ManicTimeUser(user.Username, null, true) { Password = "new-password", PasswordResetSecret = "the-secret" };
-        var reset = await Users.ResetPasswordAsync(right, default);
-        Assert.True(Get<PasswordHasher>().VerifyHashedPassword(reset.Password, "new-password"));
-        Assert.Null(reset.PasswordResetSecret);
+        Assert.Null((await Users.ResetPasswordAsync(right, default)).PasswordResetSecret);
+        var response = await _server.Client(user.Username, "new-password").GetAsync("ui-api/license");
+        Assert.NotEqual(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
     [Fact]
@@ -120,8 +136,8 @@ public class UserTests : IClassFixture<ServerFixture>
     {
         var expired = await UserAsync("gus");
         var fresh = await UserAsync("hana");
-        await SetPasswordResetAsync(expired.UserId, "old", DateTime.UtcNow.AddDays(-2));
-        await SetPasswordResetAsync(fresh.UserId, "new", DateTime.UtcNow.AddHours(-1));
+        await ForgetPasswordAsync(expired, DateTime.UtcNow.AddDays(-2));
+        await ForgetPasswordAsync(fresh, DateTime.UtcNow.AddHours(-1));
 
         await Users.RemoveAllExpiredPasswordResetsAsync(default);
 
@@ -141,6 +157,14 @@ public class UserTests : IClassFixture<ServerFixture>
             await documents.SaveAsync(collection, "user-" + user.UserId, new UserRecord { UserId = user.UserId }, default);
             await documents.SaveAsync(collection, "user-" + other.UserId, new UserRecord { UserId = other.UserId }, default);
         }
+        var timelines = Get<ITimelineService>();
+        foreach (var owner in new[] { user, other })
+            await timelines.SaveTimelineAsync(new Timeline { TimelineKey = "timeline-" + owner.UserId, OwnerId = owner.UserId, UserId = owner.UserId }, default);
+        using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            updater.SetWorkTimeCustomWorkTime([new() { UserId = user.UserId }, new() { UserId = other.UserId }]);
+            await updater.CommitAsync();
+        }
 
         await Users.DeleteAsync(user.UserId, default);
         await Users.RemoveAllDeletedUserReferencesAsync(default);
@@ -153,6 +177,10 @@ public class UserTests : IClassFixture<ServerFixture>
             Assert.DoesNotContain(user.UserId, userIds);
             Assert.Contains(other.UserId, userIds);
         }
+        Assert.Null(await timelines.GetTimelineAsync("timeline-" + user.UserId, default));
+        Assert.NotNull(await timelines.GetTimelineAsync("timeline-" + other.UserId, default));
+        using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+            Assert.Equal([other.UserId], updater.GetWorkTimeCustomWorkTime().Select(a => a.UserId));
     }
 
     [Fact]
@@ -198,14 +226,8 @@ public class UserTests : IClassFixture<ServerFixture>
         Get<IHttpContextAccessor>().HttpContext = context;
     }
 
-    private async Task SetPasswordResetAsync(int userId, string secret, DateTime date)
-    {
-        var database = Get<IUserDatabase>();
-        var user = await database.GetAsync(userId, default);
-        user.PasswordResetSecret = TripleDesCipher.Encrypt(secret);
-        user.PasswordResetDate = date;
-        await database.UpdateAsync(user, default);
-    }
+    private Task<ServerUser> ForgetPasswordAsync(ServerUser user, DateTime date) =>
+        Users.ForgetPasswordAsync(new ManicTimeUser(user.Username, null, true) { PasswordResetSecret = "secret", PasswordResetDate = date }, default);
 
     private class UserRecord
     {

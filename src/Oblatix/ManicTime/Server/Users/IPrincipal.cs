@@ -4,7 +4,7 @@ using System.Security.Principal;
 namespace Oblatix.ManicTime.Server.Users;
 
 /// <summary>
-/// A directory principal through which a user is found: the user or one of its groups.
+/// A directory user as found through its groups.
 /// </summary>
 public interface IPrincipal
 {

@@ -3,7 +3,7 @@ namespace Oblatix.ManicTime.Server.Users;
 public enum RegisteredGroupOption
 {
     /// <summary>
-    /// The principal is a group of the user.
+    /// The user is found through one of its groups.
     /// </summary>
     InRegisteredGroup,
 

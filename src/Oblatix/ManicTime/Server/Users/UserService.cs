@@ -101,7 +101,8 @@ public partial class UserService : IUserService
 
     /// <summary>
     /// Timelines for all users feed the screenshot time zone service, which needs them before the
-    /// user row is gone; the user row is deleted last, after leave, notifications and screenshots.
+    /// user row is gone; the user row is deleted last, after leave, notifications, screenshots, the
+    /// user's custom work time and the user's own timelines.
     /// </summary>
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
@@ -113,6 +114,8 @@ public partial class UserService : IUserService
         await _leaveService.DeleteForUserAsync(userId, cancellationToken);
         await _notificationService.DeleteUserAsync(userId, cancellationToken);
         await _screenshotsDiagnosticsService.RecalculateDeletedUserScreenshotsAsync(userId, screenshotTimeZoneService, cancellationToken);
+        await RemoveCustomWorkTimeForUserAsync(userId, cancellationToken);
+        await DeleteTimelinesForUserAsync(userId, cancellationToken);
         await _userDatabase.DeleteAsync(userId, cancellationToken);
     }
 
@@ -356,11 +359,11 @@ public partial class UserService : IUserService
             foreach (var source in sources)
             {
                 // Matching by username takes precedence; the original username is only tried when
-                // no username match exists.
+                // no username match exists, and a null original username matches nothing.
                 var foundUser = foundUsers.FirstOrDefault(x => CompareUsername.AreSameUsername(x.Username, source.Username));
                 if (foundUser is null)
                 {
-                    foundUser = foundUsers.FirstOrDefault(x => CompareUsername.AreSameUsername(x.OriginalUsername, source.OriginalUsername));
+                    foundUser = foundUsers.FirstOrDefault(x => source.OriginalUsername is not null && CompareUsername.AreSameUsername(x.OriginalUsername, source.OriginalUsername));
                 }
 
                 if (foundUser is null)
@@ -682,8 +685,25 @@ public partial class UserService : IUserService
         return await _userDatabase.UpdateAsync(user, cancellationToken);
     }
 
+    /// <summary>
+    /// With a reset secret, stores the encrypted secret and its date as a reset request (null for
+    /// an unknown or locked user); without one, clears the password.
+    /// </summary>
     public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
+        if (!string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret))
+        {
+            if (manicTimeUser.PasswordResetDate == null)
+                throw new ArgumentException("ForgetPassword arguments are missing.");
+
+            var existingUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+            if (existingUser == null || !string.IsNullOrEmpty(existingUser.LockSecret))
+                return null;
+
+            var forgettedUser = existingUser.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+            return await _userDatabase.SaveAsync(forgettedUser, cancellationToken).ConfigureAwait(false);
+        }
+
         var user = await _userDatabase.GetManicTimeUserAsync(manicTimeUser.Username, cancellationToken: cancellationToken);
         if (user == null)
         {

@@ -82,8 +82,8 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     /// <summary>
-    /// The user's groups in the context, or the user alone when it is in none; nothing when the
-    /// user is not found.
+    /// The user once for each of its groups in the context, or once as in no group when it is in
+    /// none; nothing when the user is not found.
     /// </summary>
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public IEnumerable<(IPrincipal principal, RegisteredGroupOption registeredGroupOption)> GetGroups(PrincipalContext principalContext, string username)
@@ -93,7 +93,7 @@ public class WindowsUserFinder : IWindowsUserFinder
             return [];
 
         var groups = user.GetGroups()
-            .Select(group => ((IPrincipal)new DirectoryGroupPrincipal(group, user), RegisteredGroupOption.InRegisteredGroup))
+            .Select(_ => ((IPrincipal)user, RegisteredGroupOption.InRegisteredGroup))
             .ToList();
 
         return groups.Count > 0 ? groups : [(user, RegisteredGroupOption.NoRegisteredGroup)];

@@ -18,6 +18,4 @@ public interface IUserSource
     IDictionary<string, string> AdditionalData { get; }
     string Password { get; }
     bool IsValid { get; }
-
-    Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken);
 }

@@ -50,11 +50,6 @@ public class ManicTimeUser : IUserSource
     IDictionary<string, string> IUserSource.AdditionalData =>
         AdditionalData == null ? null : JsonSerializer.Deserialize<Dictionary<string, string>>(AdditionalData);
 
-    public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(new UserDetails(DisplayName ?? Username, null));
-    }
-
     private static string NewSecret()
     {
         return Convert.ToHexString(RandomNumberGenerator.GetBytes(16));

@@ -80,6 +80,17 @@ public class ServerUser
         return ResetPassword(passwordHash, encryptedToken, encryptedCookieSecret);
     }
 
+    /// <summary>
+    /// Starts a password reset with the encrypted secret and the date it was asked for.
+    /// </summary>
+    public ServerUser ForgetPassword(string encryptedSecret, DateTime resetDate)
+    {
+        var user = Copy();
+        user.PasswordResetSecret = encryptedSecret;
+        user.PasswordResetDate = resetDate;
+        return user;
+    }
+
     public ServerUser RemoveResetPassword()
     {
         var user = Copy();
