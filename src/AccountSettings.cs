@@ -18,8 +18,7 @@ internal class AccountSettings
         License = token.Kind == LicenseKind.Free
             ? new AccountLicense(LicenseType.None, null)
             : new AccountLicense(LicenseType.Licensed, token.Code);
-        // A licence without a seat count limits no users.
-        Limits = new AccountLimits(details.Seats ?? int.MaxValue);
+        Limits = new AccountLimits(details.Seats);
     }
 
     public LicenseToken Token { get; }

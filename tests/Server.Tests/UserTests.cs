@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Security;
@@ -184,13 +185,16 @@ public class UserTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task AllowedOperations_NobodyDeletesOrLocksThemselves()
+    public async Task AllowedOperations_NobodyDeletesOrLocksThemselves_AndTheFreeLicenceUnlocksNobody()
     {
         var current = await UserAsync("kim");
         var other = await UserAsync("lars");
+        var locked = await Users.LockUserAsync(new ManicTimeUser((await UserAsync("lena")).Username, null, true), default);
+        (await _server.Client().PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
 
         var own = await Users.GetAllowedOperationsAsync(current, current.UserId);
         var others = await Users.GetAllowedOperationsAsync(other, current.UserId);
+        Assert.DoesNotContain(ServerUserOperation.Unlock, await Users.GetAllowedOperationsAsync(locked, current.UserId));
 
         Assert.DoesNotContain(ServerUserOperation.Delete, own);
         Assert.DoesNotContain(ServerUserOperation.Lock, own);

@@ -53,8 +53,9 @@ public class WebHostController
             {
                 ExecuteAndLogError(() =>
                 {
-                    ApplicationLog.WriteInfo("Stopping server (" + reason + ")...");
-                    if (_webHost != null)
+                    if (_webHost == null)
+                        ApplicationLog.WriteInfo("Stopping server (" + reason + ")...");
+                    else
                         _webHost.Stop(reason);
                 });
 

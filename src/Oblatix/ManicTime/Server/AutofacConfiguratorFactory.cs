@@ -44,17 +44,17 @@ public class AutofacConfigurator
         builder.RegisterInstance(_runtimeContext);
         builder.RegisterInstance(TimeProvider.System);
 
-        // Host and start (issues 2, 8)
+        // Host and start
         builder.RegisterType<Web.KestrelWebHost>().As<Web.IWebHost>().SingleInstance();
         builder.RegisterType<Shared.StartupServices.StartupServiceController>().SingleInstance();
         builder.RegisterType<Shared.StartupServices.StorageConfigurationStartupService>().As<Shared.StartupServices.IStartupService>().SingleInstance();
         ActiveDirectory.ActiveDirectoryConfigurationExtensions.RegisterActiveDirectory(builder);
 
-        // Settings and storage (issues 3, 9)
+        // Settings and storage
         builder.RegisterType<Oblatix.ManicTime.Shared.DocumentDb.DocumentDatabase>().SingleInstance();
         builder.Register(c => _appSettings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
 
-        // Sign-in, permissions, UI requests (issue 4)
+        // Sign-in, permissions, UI requests
         builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.RegisterType<Security.PasswordHasher>().SingleInstance();
         builder.RegisterType<Security.TokenGenerator>().SingleInstance();
@@ -64,7 +64,7 @@ public class AutofacConfigurator
         builder.RegisterType<Shared.Mediator.RequestTypeCache>().SingleInstance();
         builder.RegisterType<Security.AdministratorStartupService>().As<Shared.StartupServices.IStartupService>().SingleInstance();
 
-        // Licensing and web categorisation keys (issues 5, 8)
+        // Licensing and web categorisation keys
         builder.RegisterModule<LicensingModule>();
         builder.RegisterType<LicenseService>().SingleInstance();
         builder.RegisterType<LicenseWriter>().SingleInstance();
@@ -75,7 +75,7 @@ public class AutofacConfigurator
             ? c.Resolve<ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider.CloudWebCatApiKeyProvider>()
             : c.Resolve<HashedWebCatApiKeyProvider>());
 
-        // Users (issue 6)
+        // Users
         builder.RegisterType<Users.UserService>().AsSelf().As<Users.IUserService>().SingleInstance();
         builder.RegisterType<Users.UserDatabase>().As<Shared.Users.IUserDatabase>().SingleInstance();
         builder.RegisterType<Users.WindowsUserFinder>().As<Users.IWindowsUserFinder>().SingleInstance();
@@ -83,7 +83,7 @@ public class AutofacConfigurator
         builder.RegisterType<Shared.Multitenancy.MultitenancySettings>().As<Shared.Multitenancy.IMultitenancySettings>().SingleInstance();
         builder.RegisterType<Shared.UserContextScopeFactory>().As<Shared.IUserContextScopeFactory>().SingleInstance();
 
-        // Teams, timelines and the user-data stores (issues 6, 7)
+        // Teams, timelines and the user-data stores
         PrimaryTeams.PrimaryTeamsConfigurationExtensions.RegisterPrimaryTeams(builder);
         builder.RegisterType<PrimaryTeams.PrimaryTeamsStartupService>().As<Shared.StartupServices.IStartupService>().SingleInstance();
         builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();

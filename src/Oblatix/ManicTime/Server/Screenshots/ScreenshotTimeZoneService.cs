@@ -4,8 +4,8 @@ using Oblatix.ManicTime.Shared.Timelines;
 namespace Oblatix.ManicTime.Server.Screenshots;
 
 /// <summary>
-/// Handed to the screenshot diagnostics with the timelines and the server's time zone; nothing
-/// here reads them yet.
+/// The time zones of the users' screenshots, made from the timelines and the server's time zone
+/// and handed to the screenshot diagnostics; it keeps none of them.
 /// </summary>
 public class ScreenshotTimeZoneService
 {

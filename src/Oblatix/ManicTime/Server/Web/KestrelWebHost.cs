@@ -61,6 +61,7 @@ public class KestrelWebHost : IWebHost, IDisposable
 
     public void Stop(string reason)
     {
+        ApplicationLog.WriteInfo("Stopping server (" + reason + ")...");
         _host?.StopAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
     }
 
