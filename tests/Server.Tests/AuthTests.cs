@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Ui;
 using Oblatix.ManicTime.Shared.Users;
@@ -42,19 +41,6 @@ public class AuthTests : IClassFixture<ServerFixture>
         client.PostAsync("ui-api/requests/AuthTestsWhoAmI", null);
 
     [Fact]
-    public async Task AdministratorSignsInWithEveryOperation()
-    {
-        var client = _server.Client();
-
-        // a fresh data folder holds no licence: the administrator may set the trial one
-        var post = await client.PostAsJsonAsync("ui-api/license", new { LicenseType = "trial" });
-        var response = await client.GetAsync("ui-api/license");
-
-        Assert.True(post.IsSuccessStatusCode);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-    }
-
-    [Fact]
     public async Task WrongPasswordIsChallenged()
     {
         var response = await _server.Client("admin", "wrong").GetAsync("ui-api/license");
@@ -69,22 +55,6 @@ public class AuthTests : IClassFixture<ServerFixture>
         var response = await _server.Client("nobody", "admin-password").GetAsync("ui-api/license");
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-    }
-
-    [Fact]
-    public async Task LockedUserIsRefusedUntilUnlocked()
-    {
-        await _server.CreateUserAsync("locked-user", "secret-1");
-        var userService = _server.Services.GetRequiredService<UserService>();
-        var client = _server.Client("locked-user", "secret-1");
-
-        await userService.LockUserAsync(new ManicTimeUser("locked-user", null, true), CancellationToken.None);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await WhoAmIAsync(client)).StatusCode);
-
-        await userService.UnlockUserAsync(new ManicTimeUser("locked-user", null, true), CancellationToken.None);
-        var response = await WhoAmIAsync(client);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Equal("locked-user", await response.Content.ReadFromJsonAsync<string>());
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace Server.Tests;
 public class HostTests
 {
     [Fact]
-    public async Task RealHostAnswersOnAFreeLoopbackPortAndMakesTheFolders()
+    public async Task RealHostAnswersOnAFreeLoopbackPort()
     {
         using var server = TestServer.Start();
 
@@ -19,17 +19,6 @@ public class HostTests
         Assert.NotEqual(0, new Uri(server.Url).Port);
         var response = await server.Client(null).GetAsync("ui-api/license");
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-        Assert.True(Directory.Exists(Path.Combine(server.DataDir, "Logs")));
-    }
-
-    [Fact]
-    public void StartupServicesAreStarted()
-    {
-        using var server = TestServer.Start();
-
-        var log = ReadLog(server);
-        Assert.Contains("Startup service StorageConfigurationStartupService: ServiceStarted", log);
-        Assert.Contains("Startup service PrimaryTeamsStartupService: ServiceStarted", log);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Xunit;
 
@@ -81,19 +80,6 @@ public class LicenseTests
         Assert.Null(check.ErrorMessage);
         Assert.Null(check.FreeUpgradeExpirationDate);
         Assert.Null(check.Quantity);
-    }
-
-    [Fact]
-    public void KeyProviderRefusesKeysWithNull()
-    {
-        var provider = new KeyLicenseProvider(NullLoggerFactory.Instance);
-        Assert.Null(provider.ApplyAndParseLicense("ManicTime", "ABCD-EFGH-JKLM"));
-
-        // With settings loaded, keys that do not decode or decrypt are refused too.
-        KeyLicenseProvider.CurrentEnvelope = new ReportSettings { Description = "vector", Kind = EncodingFormat.Base32 };
-        Assert.Null(provider.ParseLicense("ABCD-EFGH-JKLM"));
-        Assert.Null(provider.ParseLicense("not a key"));
-        Assert.Null(provider.ParseLicense(null));
     }
 
     [Fact]

@@ -1,15 +1,10 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
-using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.PrimaryTeams;
-using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.ServerTagging;
 using Oblatix.ManicTime.Shared.Teams;
@@ -173,31 +168,5 @@ public class TeamsTests : IClassFixture<ServerFixture>
             await Assert.ThrowsAsync<TimeoutException>(() => locks.LockTimelineForUpdateAsync("locked", TimeSpan.FromMilliseconds(50), default));
 
         (await locks.LockTimelineForUpdateAsync("locked", TimeSpan.FromMilliseconds(50), default)).Dispose();
-    }
-
-    private record UserDocument(int UserId);
-
-    [Fact]
-    public async Task UserDataStoresRemoveOnlyTheGivenUsersRecordsAndScreenshots()
-    {
-        var documents = Get<DocumentDatabase>();
-        await documents.SaveAsync("leaves", "deleted", new UserDocument(1001), default);
-        await documents.SaveAsync("leaves", "kept", new UserDocument(1002), default);
-        var dir = Path.Combine(_server.DataDir, "shots");
-        Directory.CreateDirectory(Path.Combine(dir, "1001"));
-        Directory.CreateDirectory(Path.Combine(dir, "1002"));
-        using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
-        {
-            updater.SetScreenshotsSettings(new ScreenshotsSettings(true, dir, null, null, true));
-            await updater.CommitAsync();
-        }
-
-        await Get<LeaveService>().RemoveAllDeletedUserReferencesAsync(new[] { 1001 }, default);
-        await Get<ScreenshotsDiagnosticsService>().RecalculateDeletedUserScreenshotsAsync(1001, null, default);
-
-        Assert.Null(await documents.GetAsync<UserDocument>("leaves", "deleted", default));
-        Assert.NotNull(await documents.GetAsync<UserDocument>("leaves", "kept", default));
-        Assert.False(Directory.Exists(Path.Combine(dir, "1001")));
-        Assert.True(Directory.Exists(Path.Combine(dir, "1002")));
     }
 }

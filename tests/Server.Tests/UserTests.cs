@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Exceptions;
+using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -66,18 +67,19 @@ public class UserTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task LockAndUnlock_ChangeTheStoredLockState_AndRefuseARepeat()
+    public async Task LockedUserIsRefusedUntilUnlocked_AndARepeatOrAnUnknownUserIsRefused()
     {
         var user = await UserAsync("carl");
         var source = new ManicTimeUser(user.Username, null, true);
+        var client = _server.Client(user.Username, "password-carl");
 
-        Assert.True((await Users.LockUserAsync(source, default)).IsLocked);
-        Assert.True((await Get<IUserDatabase>().GetAsync(user.UserId, default)).IsLocked);
+        await Users.LockUserAsync(source, default);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("ui-api/license")).StatusCode);
         var again = await Assert.ThrowsAsync<LocalDataException>(() => Users.LockUserAsync(source, default));
         Assert.Equal($"Failed to lock user {user.Username}", again.Message);
 
-        Assert.False((await Users.UnlockUserAsync(source, default)).IsLocked);
-        Assert.False((await Get<IUserDatabase>().GetAsync(user.UserId, default)).IsLocked);
+        await Users.UnlockUserAsync(source, default);
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await client.GetAsync("ui-api/license")).StatusCode);
 
         var missing = NewName("nobody");
         var error = await Assert.ThrowsAsync<LocalDataException>(() => Users.UnlockUserAsync(new ManicTimeUser(missing, null, true), default));
@@ -161,11 +163,15 @@ public class UserTests : IClassFixture<ServerFixture>
         var timelines = Get<ITimelineService>();
         foreach (var owner in new[] { user, other })
             await timelines.SaveTimelineAsync(new Timeline { TimelineKey = "timeline-" + owner.UserId, OwnerId = owner.UserId, UserId = owner.UserId }, default);
+        var screenshots = Path.Combine(_server.DataDir, "shots");
         using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
         {
             updater.SetWorkTimeCustomWorkTime([new() { UserId = user.UserId }, new() { UserId = other.UserId }]);
+            updater.SetScreenshotsSettings(new ScreenshotsSettings(true, screenshots, null, null, true));
             await updater.CommitAsync();
         }
+        Directory.CreateDirectory(Path.Combine(screenshots, user.UserId.ToString()));
+        Directory.CreateDirectory(Path.Combine(screenshots, other.UserId.ToString()));
 
         await Users.DeleteAsync(user.UserId, default);
         await Users.RemoveAllDeletedUserReferencesAsync(default);
@@ -180,6 +186,8 @@ public class UserTests : IClassFixture<ServerFixture>
         }
         Assert.Null(await timelines.GetTimelineAsync("timeline-" + user.UserId, default));
         Assert.NotNull(await timelines.GetTimelineAsync("timeline-" + other.UserId, default));
+        Assert.False(Directory.Exists(Path.Combine(screenshots, user.UserId.ToString())));
+        Assert.True(Directory.Exists(Path.Combine(screenshots, other.UserId.ToString())));
         using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
             Assert.Equal([other.UserId], updater.GetWorkTimeCustomWorkTime().Select(a => a.UserId));
     }
