@@ -4,8 +4,8 @@ using Oblatix.ManicTime.Shared.Timelines;
 namespace Oblatix.ManicTime.Server.Screenshots;
 
 /// <summary>
-/// The time zones of the users' screenshots, made from the timelines and the server's time zone
-/// and handed to the screenshot diagnostics; it keeps none of them.
+/// Handed to the screenshot diagnostics, made from the timelines and the server's time zone,
+/// which it does not keep.
 /// </summary>
 public class ScreenshotTimeZoneService
 {
