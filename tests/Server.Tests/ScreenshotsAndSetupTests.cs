@@ -72,6 +72,8 @@ public class ScreenshotsAndSetupTests
         Assert.Equal(ClientValidStatus.Invalid, await CheckUserAsync(client, ""));
         Assert.Equal(ClientValidStatus.Invalid, await CheckUserAsync(client, "nobody"));
         Assert.Equal(ClientValidStatus.Valid, await CheckUserAsync(client, "Carol"));
+        var carol = await server.Client("carol", "carol-password").GetAsync("ui-api/setup/checkUser?clientUsername=carol");
+        Assert.Equal(HttpStatusCode.Forbidden, carol.StatusCode);
     }
 
     [Fact]
@@ -85,6 +87,10 @@ public class ScreenshotsAndSetupTests
         using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal(new Uri(server.Url), new Uri(json.RootElement.GetProperty("server").GetProperty("url").GetString()));
         Assert.Equal("forbid", json.RootElement.GetProperty("_override").GetString());
+
+        await server.CreateUserAsync("plain", "plain-password");
+        var plain = await server.Client("plain", "plain-password").PostAsync("ui-api/setup", null);
+        Assert.Equal(HttpStatusCode.Forbidden, plain.StatusCode);
     }
 
     private static async Task<ScreenshotsSettingsViewModel> GetScreenshotsSettingsAsync(HttpClient client)

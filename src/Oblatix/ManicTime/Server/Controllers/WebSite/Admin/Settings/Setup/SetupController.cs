@@ -49,6 +49,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[HttpGet("checkUser")]
 		public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)//client setip validaition
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.Administrator);
 			try
 			{
 				if (string.IsNullOrEmpty(clientUsername))
@@ -97,6 +98,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[HttpPost("")]
 		public object Post(CancellationToken cancellationToken)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.Administrator);
 			Response.ContentType = MediaTypes.ApplicationJson;
 			Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 			var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
