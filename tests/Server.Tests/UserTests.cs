@@ -64,6 +64,13 @@ public class UserTests : IClassFixture<ServerFixture>
         Assert.Equal(names.Order(), users.Select(a => a.Username).Order());
         Assert.Equal(dave.UserId, users.Single(a => a.Username == dave.Username).UserId);
         Assert.Equal(3, users.Select(a => a.UserId).Distinct().Count());
+
+        var withData = new ManicTimeUser(dave.Username, null, true) { AdditionalData = "{\"team\":\"red\"}" };
+        Assert.Equal(dave.UserId, (await Users.GetOrCreateUsersAsync([withData], default)).Single().UserId);
+        Assert.Contains("red", (await Get<IUserDatabase>().GetAsync(dave.UserId, default)).AdditionalData);
+
+        var renamed = new ManicTimeUser(dave.Username, null, true) { OriginalUsername = NewName("dave-old") };
+        Assert.Equal(dave.UserId, (await Users.GetOrCreateUsersAsync([renamed], default)).Single().UserId);
     }
 
     [Fact]

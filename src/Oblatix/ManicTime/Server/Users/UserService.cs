@@ -436,10 +436,10 @@ public partial class UserService : IUserService
 
         if (userData is null)
         {
-            // The lock is keyed on username and password, so concurrent first logins for the same
-            // credentials serialize here; the second GetAsync inside the lock returns the user the
-            // first caller created instead of creating a duplicate.
-            using (await _getOrCreateUserLock.LockAsync((userSource.Username, userSource.Password!), cancellationToken))
+            // The lock is keyed on the username, so concurrent first logins for the same username
+            // serialize here; the second GetAsync inside the lock returns the user the first caller
+            // created instead of creating a duplicate.
+            using (await _getOrCreateUserLock.LockAsync(userSource.Username, cancellationToken))
             {
                 // Repeats the lookup made before taking the lock, because another caller may have
                 // created the user between the first check and acquiring it.
@@ -524,12 +524,12 @@ public partial class UserService : IUserService
                 }
             }
 
-            // Only writes when a key or value is not found in the stored additional data text; an
-            // empty dictionary never triggers an update.
+            // Only writes when a key or value is not found in the stored additional data text, or
+            // there is none; an empty dictionary never triggers an update.
             if (userSource.AdditionalData is not null && userSource.AdditionalData.Count > 0
                 && userSource.AdditionalData.Any(x =>
-                    !userData.User.AdditionalData?.Contains(x.Key) == true
-                    || !userData.User.AdditionalData?.Contains(x.Value) == true))
+                    userData.User.AdditionalData?.Contains(x.Key) != true
+                    || userData.User.AdditionalData?.Contains(x.Value) != true))
             {
                 var user = userData.User;
                 foreach (var kvp in userSource.AdditionalData)
@@ -570,10 +570,11 @@ public partial class UserService : IUserService
             return userData;
         }
 
-        // Retrying with the stored original username as display name keeps the next pass from
-        // treating the mismatch as a display name change; the recursion ends once the found user's
-        // original username matches the source.
+        // The retry takes the stored original username, also as display name where the source's
+        // stood there, so the next pass does not treat the mismatch as a display name change; the
+        // recursion ends once the found user's original username matches the source.
         userSource.DisplayName = userSource.DisplayName == userSource.OriginalUsername ? userData.User.OriginalUsername : userSource.DisplayName;
+        userSource.OriginalUsername = userData.User.OriginalUsername;
         return await GetOrCreateUserAsync(userSource, cancellationToken);
     }
 

@@ -9,7 +9,7 @@ public interface IUserSource
     string UserType { get; }
     string UserKey { get; }
     string Username { get; }
-    string OriginalUsername { get; }
+    string OriginalUsername { get; set; }
     string DisplayName { get; set; }
     string Domain { get; }
     string PreferredDomain { get; set; }
