@@ -70,10 +70,9 @@ public class WindowsUserFinder : IWindowsUserFinder
                         return details;
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (e is not OperationCanceledException)
             {
-                // This also catches the cancellation thrown in the loop, so a cancellation after
-                // start logs it and returns null.
+                // The cancellation thrown in the loop passes on to the caller.
                 ApplicationLog.WriteError(e);
             }
 
@@ -128,7 +127,7 @@ public class WindowsUserFinder : IWindowsUserFinder
             // logged and gives null.
             using var context = new PrincipalContext(contextType);
 
-            var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+            using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
 
             if (userPrincipal != null)
             {
