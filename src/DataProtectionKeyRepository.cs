@@ -37,7 +37,6 @@ internal class DataProtectionKeyRepository : IXmlRepository
 		return dir.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
 			.Select(GetElement)
 			.Where(e => e != null)
-			.Cast<XElement>()
 			.ToArray();
 	}
 
@@ -95,10 +94,10 @@ internal class DataProtectionKeyRepository : IXmlRepository
 
 	private static bool IsSafeNameChar(char c)
 	{
-		return c >= 48 && c <= 57 /*number*/ ||
-			c >= 97 && c <= 122  /*lower case*/ ||
-			c >= 65 && c <= 90 /*upper case*/ ||
-			c == 45 /*minus*/ ||
-			c == 95 /*underscore*/;
+		return c >= '0' && c <= '9' ||
+			c >= 'a' && c <= 'z' ||
+			c >= 'A' && c <= 'Z' ||
+			c == '-' ||
+			c == '_';
 	}
 }

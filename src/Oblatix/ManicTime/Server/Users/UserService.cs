@@ -180,16 +180,15 @@ public partial class UserService : IUserService
                         })
                         .ToList();
 
-                    var z = groupsPrincipals
+                    var registeredPrincipals = groupsPrincipals
                         .Where(x => x.registeredGroupOption == RegisteredGroupOption.InRegisteredGroup || x.registeredGroupOption == RegisteredGroupOption.NoRegisteredGroup)
                         .ToList();
                     // A NoRegisteredGroup entry is kept only when it is a user principal itself.
-                    z = z
+                    registeredPrincipals = registeredPrincipals
                             .Where(x => x.registeredGroupOption != RegisteredGroupOption.NoRegisteredGroup || x.GroupPrincipal is UserPrincipal)
-                            .ToList()
-                        .ToList();
+                            .ToList();
 
-                    var principal = z.FirstOrDefault();
+                    var principal = registeredPrincipals.FirstOrDefault();
 
                     user.ObjectSid = principal?.GroupPrincipal.Sid.ToString();
 
@@ -701,8 +700,8 @@ public partial class UserService : IUserService
             if (existingUser == null || !string.IsNullOrEmpty(existingUser.LockSecret))
                 return null;
 
-            var forgettedUser = existingUser.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
-            return await _userDatabase.SaveAsync(forgettedUser, cancellationToken).ConfigureAwait(false);
+            var userWithResetRequest = existingUser.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+            return await _userDatabase.SaveAsync(userWithResetRequest, cancellationToken).ConfigureAwait(false);
         }
 
         var user = await _userDatabase.GetManicTimeUserAsync(manicTimeUser.Username, cancellationToken: cancellationToken);

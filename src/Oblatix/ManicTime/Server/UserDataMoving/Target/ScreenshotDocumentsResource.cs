@@ -11,12 +11,12 @@ public class ScreenshotDocumentsResource
     public DateTimeOffset ScreenshotTime { get; set; }
     public long Sequence { get; set; }
 
-    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId,
+    public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId,
         DateTimeOffset screenshotTime, long sequence)
     {
         return new ScreenshotDocumentsResource
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence

@@ -17,10 +17,8 @@ public class VisibleUsersChecker(
 {
     public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
     {
-        var users = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken)
+        return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken)
             .ConfigureAwait(false);
-
-        return users;
     }
 
     /// <summary>

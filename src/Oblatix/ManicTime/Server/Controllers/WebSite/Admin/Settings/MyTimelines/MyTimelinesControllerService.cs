@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.ServerTagging;
-using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
@@ -49,7 +48,7 @@ public class MyTimelinesControllerService(
             .ConfigureAwait(false))
         {
             await timelineService
-                .DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", (SystemEnvironment)null, cancellationToken)
+                .DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", null, cancellationToken)
                 .ConfigureAwait(false);
         }
     }

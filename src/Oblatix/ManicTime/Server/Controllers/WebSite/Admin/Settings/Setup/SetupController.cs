@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
 		[Authorize]
 		[HttpGet("checkUser")]
-		public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)//client setip validaition
+		public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken) // client setup validation
 		{
 			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.Administrator);
 			try
@@ -57,8 +57,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 					return ClientValidStatus.Invalid;
 				}
 
-				var userBase = _globalAppSettings.GetSnapshot();
-				if (userBase.AuthenticationType() == ManicTimeInternalIdentityNames.AuthenticationTypeManicTime)
+				var settings = _globalAppSettings.GetSnapshot();
+				if (settings.AuthenticationType() == ManicTimeInternalIdentityNames.AuthenticationTypeManicTime)
 				{
 					var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(ManicTimeInternalIdentityNames.AuthenticationTypeManicTime, clientUsername.ToLower()),
 																				cancellationToken);
@@ -67,12 +67,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 						return ClientValidStatus.Invalid;
 					}
 
-					var userDTO = users.SingleOrDefault(a => a.LockSecret == null);
-					return userDTO == null ? ClientValidStatus.EmptyPassword : ClientValidStatus.Valid;
+					var userWithoutLockSecret = users.SingleOrDefault(a => a.LockSecret == null);
+					return userWithoutLockSecret == null ? ClientValidStatus.EmptyPassword : ClientValidStatus.Valid;
 				}
 
-				var infos = clientUsername.Split('\\');
-				if (infos.Length != 2)
+				var domainAndUser = clientUsername.Split('\\');
+				if (domainAndUser.Length != 2)
 				{
 					return ClientValidStatus.Invalid;
 				}
@@ -85,7 +85,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 					clientPassword = content?.Server?.Password;
 				}
 
-				return CheckWindowsUser(infos[0], infos[1], clientPassword) ? ClientValidStatus.Valid : ClientValidStatus.Invalid;
+				return CheckWindowsUser(domainAndUser[0], domainAndUser[1], clientPassword) ? ClientValidStatus.Valid : ClientValidStatus.Invalid;
 			}
 			catch (Exception ex)
 			{
@@ -118,10 +118,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[SupportedOSPlatform("windows")]
 		private bool CheckWindowsUser(string domain, string user, string password)
 		{
-			var loginMachine = (domain.EqualsIgnoringCase(Environment.MachineName) ? ContextType.Machine : ContextType.Domain);
+			var contextType = domain.EqualsIgnoringCase(Environment.MachineName) ? ContextType.Machine : ContextType.Domain;
 			try
 			{
-				using var pc = new PrincipalContext(loginMachine, domain);
+				using var pc = new PrincipalContext(contextType, domain);
 				return pc.ValidateCredentials(user, password);
 			}
 			catch (Exception ex)
