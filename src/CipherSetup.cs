@@ -33,9 +33,9 @@ internal static class CipherSetup
     {
         using var aes = CreateAes();
         var plain = aes.DecryptCbc(data, _iv);
-        if (plain.Length < 32 || !SHA256.HashData(plain.AsSpan(32)).AsSpan().SequenceEqual(plain.AsSpan(0, 32)))
+        if (plain.Length < SHA256.HashSizeInBytes || !SHA256.HashData(plain.AsSpan(SHA256.HashSizeInBytes)).AsSpan().SequenceEqual(plain.AsSpan(0, SHA256.HashSizeInBytes)))
             throw new CryptographicException("The encrypted XML is damaged.");
-        return XElement.Parse(Encoding.UTF8.GetString(plain, 32, plain.Length - 32));
+        return XElement.Parse(Encoding.UTF8.GetString(plain, SHA256.HashSizeInBytes, plain.Length - SHA256.HashSizeInBytes));
     }
 
     private static Aes CreateAes()
